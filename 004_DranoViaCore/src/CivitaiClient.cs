@@ -33,7 +33,7 @@ public sealed class CivitaiClient : IDisposable
         // Geo-blocking: Civitai serves HTTP 451 to connections it doesn't want from this region.
         // EnsureSuccessStatusCode would throw a generic exception, so this path gets a named
         // exception that `tv enrich` can match on and act on.
-        if (resp.StatusCode == HttpStatusCode.UnavailableForLegalReasons)
+        if (resp.StatusCode == (HttpStatusCode)451)
             throw new CivitaiRegionBlockedException();
 
         // Any other non-success status, such as a timeout-free 500 or 429, throws

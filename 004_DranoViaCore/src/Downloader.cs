@@ -57,8 +57,8 @@ public static class Downloader
 
         long? total = response.Content.Headers.ContentLength;
 
-        await using (var file = File.Create(partPath))
-        await using (var source = await response.Content.ReadAsStreamAsync(cancel))
+        using (var file = File.Create(partPath))
+        using (var source = await response.Content.ReadAsStreamAsync(cancel))
         {
             var buffer = new byte[1 << 20];
             long done = 0;

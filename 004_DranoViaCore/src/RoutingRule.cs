@@ -1,5 +1,3 @@
-using DranoVia.Core.CivitAi;
-
 namespace DranoVia.Core;
 
 /// <summary>

@@ -73,8 +73,8 @@ public static class UpdateChecker
         using HttpClient http = new() { Timeout = TimeSpan.FromMinutes(10) };
         string path = Path.Combine(Path.GetTempPath(), $"DranoVia-Setup-{update.Version}.exe");
 
-        await using var target = File.Create(path);
-        await using var source = await http.GetStreamAsync(update.Url);
+        using var target = File.Create(path);
+        using var source = await http.GetStreamAsync(update.Url);
         await source.CopyToAsync(target);
         return path;
     }

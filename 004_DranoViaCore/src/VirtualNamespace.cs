@@ -194,7 +194,7 @@ public sealed class VirtualNamespace
                     return null;
                 }
                 return Path.Combine(node.WritableRealDir,
-                    string.Join('\\', parts[i..]));
+                    string.Join('\\', parts.Skip(i)));
             }
             node = child;
         }
