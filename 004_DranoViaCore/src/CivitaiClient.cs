@@ -20,11 +20,16 @@ public sealed record CivitaiInfo
 /// <summary>GET /api/v1/model-versions/by-hash/{SHA256}. No key needed for model data.</summary>
 public sealed class CivitaiClient : IDisposable
 {
+    private readonly string _baseUrl;
+
+    /// <summary>A client for the Civitai API at <paramref name="baseUrl"/>, the site's root (DranoViaConfig.CivitaiUrl).</summary>
+    public CivitaiClient(string baseUrl) => _baseUrl = baseUrl.TrimEnd('/');
+
     /// <returns>the info, and the raw JSON (null when not found) for the caller to cache</returns>
     public async Task<(CivitaiInfo Info, string? RawJson)> GetByHashAsync(string sha256)
     {
         using var resp = await _http.GetAsync(
-            $"https://civitai.com/api/v1/model-versions/by-hash/{sha256}");
+            $"{_baseUrl}/api/v1/model-versions/by-hash/{sha256}");
         // A 404 is a definite answer, so it becomes a cacheable NotFound record with no raw JSON
         // rather than an exception.
         if (resp.StatusCode == HttpStatusCode.NotFound)

@@ -18,6 +18,8 @@ public sealed class DranoViaConfig
     public string DriveLetter { get; set; } = "T";
     public string? HuggingFaceToken { get; set; }
     public string? CivitaiApiKey { get; set; }
+    /// <summary>The Civitai site's root that 'tv enrich' asks; point it at a stand-in to try enrichment offline.</summary>
+    public string CivitaiUrl { get; set; } = "https://civitai.com";
     public List<RoutingRule> RoutingRules { get; set; } = [];
     public List<CustomView> CustomViews { get; set; } = [];
     public string? TrashDir { get; set; }
