@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using DranoVia.Cli;
 
 internal class Program
 {

@@ -65,7 +65,7 @@ public static class ComfyWirer
             // Trimming the newlines around the old block and rejoining with "\n\n" keeps exactly
             // one blank line on each side, so repeated runs do not let blank lines pile up.
             var before = existing[..start].TrimEnd('\r', '\n');
-            var after = existing[(end + BlockEnd.Length)..].TrimStart('\r', '\n');
+            var after = existing[(end + BlockEnd.Length)..].Trim('\r', '\n');
             var sections = new List<string>();
             if (before.Length > 0) sections.Add(before);
             sections.Add(block);

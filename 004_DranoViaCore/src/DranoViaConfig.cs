@@ -95,10 +95,11 @@ public sealed class DranoViaConfig
     public string ResolveSaveRoot() => HasSaveRoot ? SaveRoot! : throw new InvalidOperationException("No save folder has been chosen yet.");
 
     /// <summary>
-    /// Evaluated on every access, not cached.
+    /// Evaluated on every access, not cached. The folder is created when missing (as
+    /// ~/.local/share can be on Linux), since GetFolderPath gives "" for a missing one.
     /// </summary>
     public static string AppDataDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DranoVia");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "DranoVia");
     public static string ConfigPath => Path.Combine(AppDataDir, "config.json");
     public static string CatalogPath => Path.Combine(AppDataDir, "catalog.json");
 

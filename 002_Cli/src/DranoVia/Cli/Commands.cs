@@ -571,7 +571,7 @@ static class Commands
         Console.WriteLine($"Catalog: {catalog.Entries.Count} models");
         // Only the first character of DriveLetter is passed, so the setting is expected to be a
         // bare letter and not empty.
-        var target = DriveMapper.QueryTarget(config.DriveLetter[0]);
+        var target = DriveLetters.Describe(config.DriveLetter[0]);
         Console.WriteLine(target is null
             ? $"Drive:   {config.DriveLetter.ToUpperInvariant()}: not mounted"
             : $"Drive:   {config.DriveLetter.ToUpperInvariant()}: -> {target}");
