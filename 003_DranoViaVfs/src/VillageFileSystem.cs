@@ -272,10 +272,11 @@ public sealed class VillageFileSystem : FileSystemBase
 
         try
         {
-            // Hold a read handle open for the life of the file context.
+            // Hold a read handle open for the life of the file context. A buffer size of 1 reads
+            // unbuffered; .NET Framework refuses 0.
             h.Stream ??= new FileStream(h.RealPath, FileMode.Open, FileAccess.Read,
                                         FileShare.Read | FileShare.Write | FileShare.Delete,
-                                        bufferSize: 0, FileOptions.RandomAccess);
+                                        bufferSize: 1, FileOptions.RandomAccess);
             // An offset at or past the end must return STATUS_END_OF_FILE, not success with zero
             // bytes.
             if ((long)offset >= h.Stream.Length)
