@@ -40,8 +40,9 @@ internal sealed class MainWindow : Form
     /// <summary>Brings the window up on Help, or on Views.</summary>
     internal void Open(bool help)
     {
-        ShowPage(help ? _help : _views);
+        // Shown first: the Views page posts its preview with BeginInvoke, which needs a window handle.
         Show();
+        ShowPage(help ? _help : _views);
         Activate();
     }
 
