@@ -9,9 +9,9 @@ namespace DranoVia.Core;
 public sealed record ScanResult(int Scanned, int Cached, int Failed, IReadOnlyList<string> Errors);
 
 /// <summary>
-/// Walks every source folder and brings the catalog in line with what is on disk: new and changed
-/// model files are classified, unchanged ones keep their entry, and entries whose file is gone
-/// are dropped.
+/// Walks every source folder, and the save folder, and brings the catalog in line with what is on
+/// disk: new and changed model files are classified, unchanged ones keep their entry, and entries
+/// whose file is gone are dropped.
 /// </summary>
 public sealed class LibraryScanner
 {
@@ -26,6 +26,8 @@ public sealed class LibraryScanner
     {
         var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true };
         var roots = _config.SourceRoots.Select(r => Path.GetFullPath(r)).ToList();
+        // What is filed into the save folder belongs on the drive too, and it may sit outside every source.
+        if (_config.HasSaveRoot) roots.Add(Path.GetFullPath(_config.ResolveSaveRoot()));
         // Copies that dedupe moved to the trash are not part of the library, even under a source.
         var trash = _config.HasTrashDir ? Path.GetFullPath(_config.ResolveTrashDir()) : null;
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -2,15 +2,16 @@
 // the file system on the saved config and catalog as DriveMount does, mounts it, and makes the
 // calls that Explorer's actions become: the volume's label and size, a listing of the tree, the
 // first bytes of a model, a file copied into \Save, and a model deleted from the drive.
-// Run: mono examples/DriveHost/bin/Debug/net48/DriveHost.exe <file to drop> <drive path to delete>
+// Run: mono examples/DriveHost/bin/Debug/net48/DriveHost.exe [<file to drop> <drive path to delete>]
+// With no arguments it stops after the listing and the first bytes.
 using DranoVia.Core;
 using DranoVia.Vfs;
 using Fsp;
 using FileInfo = Fsp.Interop.FileInfo;
 
-if (args.Length != 2)
+if (args.Length is not (0 or 2))
 {
-    Console.WriteLine(@"Usage: DriveHost <file to drop into \Save> <drive path to delete, e.g. \models\loras\flux\a.safetensors>");
+    Console.WriteLine(@"Usage: DriveHost [<file to drop into \Save> <drive path to delete, e.g. \models\loras\flux\a.safetensors>]");
     return 1;
 }
 
@@ -30,6 +31,11 @@ if (firstModel is not null)
 {
     var bytes = ReadStart(firstModel, 16);
     Console.WriteLine($"\nFirst bytes of {firstModel}: {BitConverter.ToString(bytes)}");
+}
+if (args.Length == 0)
+{
+    host.Unmount();
+    return 0;
 }
 
 // A copy into \Save: Create, Write, Cleanup, Close.

@@ -51,7 +51,7 @@ public class LibraryScannerTests
     }
 
     [Fact]
-    public void DeletedFilesAndRemovedSourcesArePrunedButAMissingRootKeepsItsEntries()
+    public void DeletedFilesAndRemovedSourcesArePrunedButAMissingRootKeepsItsEntriesAndTheSaveFolderIsARoot()
     {
         using var box = new Sandbox();
         var gone = box.Lora("one/gone.safetensors");
@@ -59,11 +59,14 @@ public class LibraryScannerTests
         var dropped = box.Lora("two/x.safetensors");
         var unplugged = box.Lora("usb/y.safetensors");
         box.Lora("one/trash/z.safetensors");
-        var config = box.Config([box.At("one"), box.At("two"), box.At("usb")], trash: box.At("one/trash"));
+        var filed = box.Lora("saved/loras/flux/filed.safetensors");
+        var config = box.Config([box.At("one"), box.At("two"), box.At("usb")], save: box.At("saved"), trash: box.At("one/trash"));
         var catalog = new Catalog();
         new LibraryScanner(config).Scan(catalog);
+        Assert.Contains(filed, catalog.Entries.Keys);
 
         File.Delete(gone);
+        File.Delete(filed);
         config.SourceRoots.Remove(box.At("two"));
         Directory.Move(box.At("usb"), box.At("usb-away"));
         new LibraryScanner(config).Scan(catalog);
