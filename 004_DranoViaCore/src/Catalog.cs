@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace DranoVia.Core;
 
@@ -10,8 +11,10 @@ public sealed class Catalog
     private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };
 
     /// <summary>
-    /// Paths differing only in letter case map to the same entry.
+    /// Paths differing only in letter case map to the same entry. Loading fills this dictionary
+    /// rather than replacing it, so a loaded catalog keeps the comparer.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, CatalogEntry> Entries { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 

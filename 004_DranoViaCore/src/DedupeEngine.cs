@@ -49,9 +49,9 @@ public sealed class DedupeEngine
                     if (n % 10 == 0 || n == pending.Count)
                         OnProgress?.Invoke($"{n} of {pending.Count}", "hashing");
                 }
-                catch (IOException) { /* unreadable just sits this pass out */ }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* unreadable just sits this pass out */ }
             });
-            // Files that threw IOException never reach the increment, so this is the number
+            // Files that could not be read never reach the increment, so this is the number
             // actually hashed, not the number attempted.
             hashedNow = done;
         }
@@ -99,12 +99,13 @@ public sealed class DedupeEngine
             .First();
 
     /// <summary>
-    /// A file whose time cannot be read sorts last, so it is never preferred as the keeper over a
-    /// readable copy.
+    /// A file whose time cannot be read, or that is gone, sorts last, so it is never preferred as
+    /// the keeper over a readable copy.
     /// </summary>
     private static DateTime SafeModified(string path)
     {
-        try { return File.GetLastWriteTimeUtc(path); }
+        // A missing file reads as 1601, the earliest time of all, so it is checked for first.
+        try { return File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MaxValue; }
         catch (IOException) { return DateTime.MaxValue; }
     }
 

@@ -53,7 +53,8 @@ public static class DiffusersModel
                     if (info.Family != "unknown") return info with { Kind = ModelKind.Diffusers, Method = "keys" };
                     break;
                 }
-                catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException) { break; }
+                catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException
+                                           or UnauthorizedAccessException) { break; }
             }
         }
 

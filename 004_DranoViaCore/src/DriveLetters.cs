@@ -36,7 +36,7 @@ public static class DriveLetters
 
         // Puts a taken current letter where it would fall in the descending order, before the
         // first lower letter; Z, or no lower letter, sends it to the end.
-        int index = all.FindIndex(c => c < current && c != 'Z');
+        int index = current == 'Z' ? -1 : all.FindIndex(c => c < current);
         all.Insert(index < 0 ? all.Count : index, current);
         return all;
     }

@@ -468,13 +468,15 @@ public static class LoraClassifier
             subscores["sd15"] = l;
         }
 
-        // Downgrade the broad SD1.5 and Wan scores when a more specific
-        // family has already scored strongly.
+        // Downgrade the broad SD1.5, Wan and Flux scores when a more specific
+        // family has already scored strongly. Klein shares the Flux keyspace, so
+        // its exact 5/20 or 8/24 layout outweighs the Flux anchors.
         if (subscores["zimage"] > 40) subscores["sd15"] -= 30;
         if (subscores["flux"] > 40) subscores["sd15"] -= 30;
         if (subscores["krea2"] > 40) subscores["wan21"] -= 20;
         if (subscores["krea2"] > 40) subscores["sd15"] -= 30;
         if (subscores["ltx-video"] > 40) subscores["sd15"] -= 30;
+        if (subscores["klein-4b"] >= 80 || subscores["klein-9b"] >= 80) subscores["flux"] -= 30;
 
         // MaxBy returns the first entry among equal maxima, so a tie is settled by the order the
         // scores were inserted, with Krea 2 first.

@@ -92,7 +92,7 @@ public static class ModelClassifier
                 "sd3" => "sd3",
                 "sdxl" => "sdxl",
                 "sd1" => "sd15",
-                _ when arch.Contains("auraflow") => "auraflow",
+                _ when arch.Contains("aura") => "auraflow",
                 "hyvid" => "hunyuan-video",
                 "ltxv" => "ltx-video",
                 "wan" => "wan21",

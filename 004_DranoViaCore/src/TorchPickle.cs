@@ -67,7 +67,7 @@ public sealed class TorchPickle
             // need Parse to confirm.
             return fs.Read(head) == 2 && ((head[0] is 0x50 && head[1] is 0x4B) || head[0] is 0x80);
         }
-        catch (IOException) { return false; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 
     public static TorchPickle Parse(string path)
@@ -232,7 +232,7 @@ public sealed class TorchPickle
                   or 'l' or 'o' or 's' or 't' or 'u' or '}'             // MARK/EMPTY_/POP/DUP/…/SETITEM
                   or '\x81' or '\x85' or '\x86' or '\x87' or '\x88' or '\x89'   // NEWOBJ / TUPLE1-3 / NEWTRUE / NEWFALSE
                   or '\x8f' or '\x90' or '\x91' or '\x92'               // EMPTY_SET / ADDITEMS / FROZENSET / NEWOBJ_EX
-                  or '\x94' or '\x97' or '\x98':                        // MEMOIZE / NEXT_BUFFER / READONLY_BUFFER
+                  or '\x93' or '\x94' or '\x97' or '\x98':              // STACK_GLOBAL / MEMOIZE / NEXT_BUFFER / READONLY_BUFFER
                     break;
 
                 // Each opcode's operand size must be known; guessing would push everything after

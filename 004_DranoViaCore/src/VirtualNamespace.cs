@@ -91,7 +91,9 @@ public sealed class VirtualNamespace
 
         try
         {
-            foreach (string file in Directory.EnumerateFiles(sourceDir, "*", SearchOption.AllDirectories))
+            // An unreadable subfolder is skipped rather than ending the walk.
+            EnumerationOptions options = new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+            foreach (string file in Directory.EnumerateFiles(sourceDir, "*", options))
             {
                 string relative = Path.GetRelativePath(sourceDir, file);
                 FileInfo info = new(file);

@@ -21,6 +21,7 @@ public class CommandTests
         Assert.Equal(0, scan.Code);
         Assert.Contains("1 new/changed, 0 cached, 0 failed. 1 models in catalog.", scan.Output);
         Assert.Matches(@"Lora\s+flux\s+1", scan.Output);
+        Assert.True(Catalog.Load(DranoViaConfig.CatalogPath).Entries.ContainsKey(box.At("models/a.safetensors").ToUpperInvariant()));
         Assert.Equal(0, status.Code);
         Assert.Contains("Catalog: 1 models", status.Output);
         Assert.Contains("Drive:   T: not mounted", status.Output);
@@ -32,6 +33,11 @@ public class CommandTests
         using var box = new Sandbox();
         var gguf = box.Gguf("m.gguf", "llama", new() { ["token_embd.weight"] = [32000, 64] });
         var torch = box.Torch("m.pt", "conv_first.weight", "conv_first.bias");
+        // Protocol 4 names the dict's class with STACK_GLOBAL (0x93) before the keys.
+        File.WriteAllBytes(box.At("p4.pt"), [0x80, 4, 0x8c, 11, .. "collections"u8, 0x8c, 11, .. "OrderedDict"u8, 0x93, (byte)')', (byte)'R', .. File.ReadAllBytes(torch)[3..]]);
+        var klein = box.Safetensors("klein.safetensors", Enumerable.Range(0, 5).Select(i => $"transformer.transformer_blocks.{i}.attn.to_q.lora_A.weight")
+            .Concat(Enumerable.Range(0, 20).Select(i => $"transformer.single_transformer_blocks.{i}.attn.to_q.lora_A.weight"))
+            .ToDictionary(k => k, _ => new long[] { 4, 8 }));
         File.WriteAllText(box.At("notes.pt"), "hello");
 
         var lora = Tv("inspect", box.Lora("a.safetensors"));
@@ -40,6 +46,8 @@ public class CommandTests
         Assert.Contains("LoRAFormat: kohya", lora.Output);
         Assert.Contains("Format:     GGUF v3", Tv("inspect", gguf).Output);
         Assert.Contains("PyTorch pickle", Tv("inspect", torch).Output);
+        Assert.Contains("  conv_first.weight", Tv("inspect", box.At("p4.pt")).Output);
+        Assert.Contains("Family:     klein-4b", Tv("inspect", klein).Output);
         Assert.Equal(1, Tv("inspect", box.At("notes.pt")).Code);
     }
 

@@ -48,6 +48,7 @@ public class FormatTests
         });
 
         Assert.Equal(ModelKind.Llm, ModelFiles.Classify(llm)!.Kind);
+        Assert.Equal("auraflow", ModelFiles.Classify(box.Gguf("dit-q8.gguf", "aura", []))!.Family);
         var diffusion = ModelFiles.Classify(flux)!;
         Assert.Equal(("flux", ModelKind.DiffusionModel, "gguf-keys"), (diffusion.Family, diffusion.Kind, diffusion.Method));
     }
