@@ -272,9 +272,10 @@ public sealed class VillageFileSystem : FileSystemBase
 
         try
         {
-            // Hold a read handle open for the life of the file context. A buffer size of 1 reads
-            // unbuffered; .NET Framework refuses 0.
-            h.Stream ??= new FileStream(h.RealPath, FileMode.Open, FileAccess.Read,
+            // Hold a handle open for the life of the file context, one that can also write when the
+            // file is writable, since Write reuses it. A buffer size of 1 reads unbuffered; .NET
+            // Framework refuses 0.
+            h.Stream ??= new FileStream(h.RealPath, FileMode.Open, h.Writable ? FileAccess.ReadWrite : FileAccess.Read,
                                         FileShare.Read | FileShare.Write | FileShare.Delete,
                                         bufferSize: 1, FileOptions.RandomAccess);
             // An offset at or past the end must return STATUS_END_OF_FILE, not success with zero
@@ -311,12 +312,14 @@ public sealed class VillageFileSystem : FileSystemBase
                                         FileShare.Read | FileShare.Write | FileShare.Delete);
 
             // Constrained I/O (paging writes) may not extend the file, so a write starting past
-            // the end is dropped.
+            // the end is dropped and one running past it is cut at the end.
             if (constrainedIo && (long)offset >= h.Stream.Length)
             {
                 fileInfo = RealFileInfo(h.RealPath);
                 return STATUS_SUCCESS; // constrained I/O past EOF is a no-op
             }
+            if (constrainedIo && (long)offset + length > h.Stream.Length)
+                length = (uint)(h.Stream.Length - (long)offset);
 
             byte[] data = new byte[(int)length];
             unsafe
@@ -434,14 +437,15 @@ public sealed class VillageFileSystem : FileSystemBase
 
     public override int CanDelete(object fileNode, object fileDesc, string fileName)
     {
-        if (fileDesc is not Handle h || (!h.Writable && !CanTrash(h)))
+        // A writable folder of the catalog (Save) has no path of its own for Cleanup to delete.
+        if (fileDesc is not Handle h || (h is not { Writable: true, RealPath: not null } && !CanTrash(h)))
             return STATUS_ACCESS_DENIED;
         return STATUS_SUCCESS;
     }
 
     public override int SetDelete(object fileNode, object fileDesc, string fileName, bool deleteFile)
     {
-        if (fileDesc is not Handle h || (!h.Writable && !CanTrash(h)))
+        if (fileDesc is not Handle h || (h is not { Writable: true, RealPath: not null } && !CanTrash(h)))
             return STATUS_ACCESS_DENIED;
         return STATUS_SUCCESS;
     }
@@ -449,7 +453,8 @@ public sealed class VillageFileSystem : FileSystemBase
     public override int Rename(object fileNode, object fileDesc, string fileName,
                                string newFileName, bool replaceIfExists)
     {
-        if (fileDesc is not Handle h || !h.Writable)
+        // Save itself is writable but has no path of its own: it is never renamed.
+        if (fileDesc is not Handle h || h is not { Writable: true, RealPath: not null })
             return STATUS_ACCESS_DENIED;
         // Falls back to the handle's path for a writable directory entry that ResolveWritable
         // cannot map by name.
@@ -468,11 +473,14 @@ public sealed class VillageFileSystem : FileSystemBase
         try
         {
             // The stream is closed before the move because an open handle would make File.Move
-            // fail; RealPath is updated first so later calls target the new name.
+            // fail; RealPath follows only once the move is done, so later calls target the new name.
             h.Stream?.Dispose();
             h.Stream = null;
+            if (h.IsDirectory)
+                Directory.Move(src, dst);
+            else
+                File.Move(src, dst, replaceIfExists);
             h.RealPath = dst;
-            File.Move(src, dst, replaceIfExists);
             return STATUS_SUCCESS;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -57,9 +57,9 @@ public sealed class DriveTests : IDisposable
         fixed (byte* start = buffer) return _drive.Read(null!, handle, (nint)start, offset, (uint)buffer.Length, out read);
     }
 
-    private unsafe int Write(object handle, byte[] data)
+    private unsafe int Write(object handle, byte[] data, ulong offset = 0, bool constrainedIo = false)
     {
-        fixed (byte* start = data) return _drive.Write(null!, handle, (nint)start, 0, (uint)data.Length, false, false, out _, out _);
+        fixed (byte* start = data) return _drive.Write(null!, handle, (nint)start, offset, (uint)data.Length, false, constrainedIo, out _, out _);
     }
 
     private void Delete(string path, object handle)
@@ -106,6 +106,28 @@ public sealed class DriveTests : IDisposable
         Assert.Equal([1, 2, 3], File.ReadAllBytes(At("inbox/new.safetensors")));
         Assert.False(File.Exists(At("inbox/new.part")));
         Assert.Equal(FileSystemBase.STATUS_ACCESS_DENIED, _drive.Create(@"\models\loras\x.safetensors", 0, 0, 0, null!, 0, out _, out _, out _, out _));
+
+        Assert.Equal(FileSystemBase.STATUS_SUCCESS, _drive.Create(@"\Save\New folder", FileSystemBase.FILE_DIRECTORY_FILE, 0, 0, null!, 0, out _, out var folder, out _, out _));
+        Assert.Equal(FileSystemBase.STATUS_SUCCESS, _drive.Rename(null!, folder, @"\Save\New folder", @"\Save\loras", false));
+        Assert.True(Directory.Exists(At("inbox/loras")));
+        Assert.Equal(FileSystemBase.STATUS_ACCESS_DENIED, _drive.Rename(null!, Open(@"\Save"), @"\Save", @"\Elsewhere", false));
+    }
+
+    [Fact]
+    public void ASaveFileReadThenWrittenKeepsItsHandleAndPagingWritesStopAtTheEnd()
+    {
+        File.WriteAllText(At("inbox/other.bin"), "theirs");
+        var handle = Open(@"\Save\dropped.bin");
+
+        Assert.Equal(FileSystemBase.STATUS_SUCCESS, Read(handle, 0, new byte[8], out _));
+        Assert.Equal(FileSystemBase.STATUS_SUCCESS, Write(handle, "MI"u8.ToArray()));
+        Assert.Equal(FileSystemBase.STATUS_SUCCESS, Write(handle, "XYZ"u8.ToArray(), 2, constrainedIo: true));
+        Assert.Equal("MIXY", File.ReadAllText(At("inbox/dropped.bin")));
+        Assert.Equal(FileSystemBase.STATUS_ACCESS_DENIED, _drive.Rename(null!, handle, @"\Save\dropped.bin", @"\Save\other.bin", false));
+        Assert.Equal(FileSystemBase.STATUS_SUCCESS, Write(handle, "m"u8.ToArray()));
+        _drive.Close(null!, handle);
+
+        Assert.Equal(("mIXY", "theirs"), (File.ReadAllText(At("inbox/dropped.bin")), File.ReadAllText(At("inbox/other.bin"))));
     }
 
     [Fact]
