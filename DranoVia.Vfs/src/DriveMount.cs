@@ -10,7 +10,7 @@ namespace DranoVia.Vfs;
 public sealed class DriveMount : IDisposable
 {
     private FileSystemHost? _host;
-    private VillageFileSystem? _fileSystem;
+    private VirtualFileSystem? _fileSystem;
 
     public bool IsMounted => _host != null;
     public string? MountedAt { get; private set; }   // e.g. "T:"
@@ -24,7 +24,7 @@ public sealed class DriveMount : IDisposable
         {
             // Only construction is tried, never Mount, so the probe touches no drive letter; an
             // empty config and catalog suffice to load the native DLL.
-            new FileSystemHost(new VillageFileSystem(new DranoViaConfig(),
+            new FileSystemHost(new VirtualFileSystem(new DranoViaConfig(),
                                                      VirtualNamespace.Build(new DranoViaConfig(),
                                                                             new Catalog())));
             return true;
@@ -42,7 +42,7 @@ public sealed class DriveMount : IDisposable
         // two drive letters.
         Unmount();
 
-        _fileSystem = new VillageFileSystem(config, VirtualNamespace.Build(config, catalog));
+        _fileSystem = new VirtualFileSystem(config, VirtualNamespace.Build(config, catalog));
         _host = new FileSystemHost(_fileSystem)
         {
             Prefix = null,   // plain FSD, not UNC

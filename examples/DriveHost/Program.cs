@@ -16,7 +16,7 @@ if (args.Length is not (0 or 2))
 }
 
 var config = DranoViaConfig.Load();
-var fileSystem = new VillageFileSystem(config, VirtualNamespace.Build(config, Catalog.Load(DranoViaConfig.CatalogPath)));
+var fileSystem = new VirtualFileSystem(config, VirtualNamespace.Build(config, Catalog.Load(DranoViaConfig.CatalogPath)));
 var host = new FileSystemHost(fileSystem) { Prefix = null, FileSystemName = "DranoVia" };
 var drive = char.ToUpperInvariant(config.DriveLetter[0]) + ":";
 if (host.Mount(drive, null, false, 0) < 0) return 1;

@@ -9,7 +9,7 @@ public sealed class DriveTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "dranovia-drive-" + Guid.NewGuid().ToString("N"));
     private readonly DranoViaConfig _config;
-    private readonly VillageFileSystem _drive;
+    private readonly VirtualFileSystem _drive;
 
     public DriveTests()
     {
@@ -25,7 +25,7 @@ public sealed class DriveTests : IDisposable
             };
         }
         File.WriteAllText(At("inbox/dropped.bin"), "mine");
-        _drive = new VillageFileSystem(_config, VirtualNamespace.Build(_config, catalog));
+        _drive = new VirtualFileSystem(_config, VirtualNamespace.Build(_config, catalog));
     }
 
     private string At(string relative)

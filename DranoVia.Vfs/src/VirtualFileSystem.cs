@@ -5,12 +5,12 @@ using DranoVia.Core;
 namespace DranoVia.Vfs;
 
 /// <summary>
-/// The WinFsp-projected virtual drive: a synthetic tree of the catalog's in-game
-/// categories that resolves every read to the player's real, modded files on disk.
-/// Reads go straight to the backing file; the one write family (conversations)
-/// lands in the save. NTSTATUS codes: 0 = success.
+/// The WinFsp-projected virtual drive: a synthetic tree of the catalog's kind and family
+/// folders that resolves every read to the real model files on disk.
+/// Reads go straight to the backing file; the one writable place (Save)
+/// lands in the inbox. NTSTATUS codes: 0 = success.
 /// </summary>
-public sealed class VillageFileSystem : FileSystemBase
+public sealed class VirtualFileSystem : FileSystemBase
 {
     // FileAttributes: directory, normal, read-only.
     private const uint FileAttributeDirectory = 0x00000010;
@@ -50,7 +50,7 @@ public sealed class VillageFileSystem : FileSystemBase
         return bytes;
     }
 
-    public VillageFileSystem(DranoViaConfig config, VirtualNamespace initial)
+    public VirtualFileSystem(DranoViaConfig config, VirtualNamespace initial)
     {
         _config = config;
         _namespace = initial;
@@ -113,7 +113,7 @@ public sealed class VillageFileSystem : FileSystemBase
         host.SectorSize = 4096;
         host.SectorsPerAllocationUnit = 1;
         // One second of kernel-side metadata caching, in milliseconds.
-        host.FileInfoTimeout = 1000;   // backing files only change if a game or save touches them
+        host.FileInfoTimeout = 1000;   // backing files only change when models are added, moved or removed
         host.CaseSensitiveSearch = false;
         host.CasePreservedNames = true;
         host.UnicodeOnDisk = true;
@@ -330,7 +330,7 @@ public sealed class VillageFileSystem : FileSystemBase
             // Append requests ignore offset and write at the current length.
             h.Stream.Position = writeToEndOfFile ? (long)h.Stream.Length : (long)offset;
             h.Stream.Write(data, 0, data.Length);
-            // Flushed on every write so the save file on disk is current even if the drive is torn
+            // Flushed on every write so the inbox file on disk is current even if the drive is torn
             // down.
             h.Stream.Flush();
             bytesTransferred = length;
@@ -498,7 +498,7 @@ public sealed class VillageFileSystem : FileSystemBase
         // Nothing further happens unless the file was marked for deletion.
         if ((flags & CleanupDelete) == 0)
             return;
-        // Files the player owns are erased outright; errors such as a non-empty directory are
+        // Files dropped into Save are erased outright; errors such as a non-empty directory are
         // ignored.
         if (h is { Writable: true, RealPath: { } own })
         {
