@@ -31,8 +31,8 @@ internal class Program
             ["dedupe"] => Commands.Dedupe(apply: false),
             ["dedupe", "--apply"] => Commands.Dedupe(apply: true),
             ["wire"] => Commands.Wire(null),
-            ["wire", var key] => Commands.Wire(key),
-            ["pull", var key] => await Commands.Pull(key),
+            ["wire", var target] => Commands.Wire(target),
+            ["pull", var url] => await Commands.Pull(url),
             _ => Commands.Usage(),
         };
     }

@@ -6,9 +6,9 @@ namespace DranoVia.Core;
 /// </summary>
 public sealed class DedupeEngine
 {
-    private readonly DranoViaConfig cu;
+    private readonly DranoViaConfig _config;
 
-    public DedupeEngine(DranoViaConfig config) { cu = config; }
+    public DedupeEngine(DranoViaConfig config) { _config = config; }
 
     public event Action<string, string>? OnProgress;
 
@@ -131,12 +131,12 @@ public sealed class DedupeEngine
         long saved = 0;
 
         // Returns before touching any file, with nothing moved and zero bytes saved.
-        if (!cu.HasTrashDir)
+        if (!_config.HasTrashDir)
             return new DedupeApplyResult(moved, 0, new[] { "No trash folder is set — choose one in Settings first." });
 
         // Called once before any move, so every move in this call goes to the same resolved
         // folder.
-        cu.ResolveTrashDir();
+        _config.ResolveTrashDir();
 
         foreach (var (group, remove) in selection)
         {
@@ -155,7 +155,7 @@ public sealed class DedupeEngine
                 if (!File.Exists(path)) continue;
                 try
                 {
-                    string dest = Trash.Move(cu, path, group.Kind, group.Family);
+                    string dest = Trash.Move(_config, path, group.Kind, group.Family);
                     // Drop it from the catalogue under its old path, so a later Analyze sees
                     // the file as simply gone rather than vanished-without-explanation.
                     catalog.Entries.Remove(path);

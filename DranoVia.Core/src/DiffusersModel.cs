@@ -33,9 +33,9 @@ public static class DiffusersModel
     {
         // A class name with no prefix rule counts the same as no class name, and falls through to
         // reading the weights.
-        string? className = FromClassName(ReadClassName(directory));
-        if (className != null)
-            return new ModelInfo { Family = className, Kind = ModelKind.Diffusers, Confidence = Confidence.High, Method = "metadata" };
+        string? family = FromClassName(ReadClassName(directory));
+        if (family != null)
+            return new ModelInfo { Family = family, Kind = ModelKind.Diffusers, Confidence = Confidence.High, Method = "metadata" };
 
         // The transformer folder is tried before unet, so a folder holding both is judged by its
         // transformer.

@@ -289,21 +289,21 @@ public static class LoraClassifier
         // anchors, per-block attention weights and the 28-block count.
         int ScoreKrea2()
         {
-            var ll = 0;
+            var score = 0;
             if (AnyKey(k => k.Contains("lora_krea2") || k.Contains("krea2") || k.Contains("krea_2")))
-                ll += 80; // Krea 2 share-marker key name
+                score += 80; // Krea 2 share-marker key name
             if (AnyKey(k => (k.Contains("txtfusion") || k.Contains("txtmlp") || k.Contains("tmlp") || k.Contains("tproj"))
                             && BlocksAny.IsMatch(k)))
-                ll += 60;
+                score += 60;
             if (AnyKey(k => k.Contains("txtfusion") || k.Contains("text_fusion")))
-                ll += 55;
+                score += 55;
             // Per-block attention / gate weights.
             if (AnyMatch(Krea2AttnPattern))
-                ll += 45;
+                score += 45;
             // Exactly 28 blocks, or close to it.
-            if (counts.Krea2 == 28) ll += 35;
-            else if (counts.Krea2 >= 20 && counts.Krea2 <= 28) ll += 20;
-            return ll;
+            if (counts.Krea2 == 28) score += 35;
+            else if (counts.Krea2 >= 20 && counts.Krea2 <= 28) score += 20;
+            return score;
         }
         // Every family gets an entry even when it scores 0, so the demotions below can index the
         // dictionary without checking for missing keys.
@@ -311,49 +311,49 @@ public static class LoraClassifier
 
         {
             // MiniMax-H3: 'minimax_h3' anchor key + blocks.N keyspace.
-            var l = 0;
-            if (AnyKey(k => k.Contains("minimax_h3"))) l += 80;
-            if (AnyKey(k => MinimaxKohya.IsMatch(k) || MinimaxDotted.IsMatch(k))) l += 60;
+            var score = 0;
+            if (AnyKey(k => k.Contains("minimax_h3"))) score += 80;
+            if (AnyKey(k => MinimaxKohya.IsMatch(k) || MinimaxDotted.IsMatch(k))) score += 60;
             // Exactly 50 blocks scores highest; any count of 20 or more gets the smaller bump,
             // with no upper bound.
-            if (counts.Minimax == 50) l += 35;
-            else if (counts.Minimax >= 20) l += 20;
-            subscores["minimax-h3"] = l;
+            if (counts.Minimax == 50) score += 35;
+            else if (counts.Minimax >= 20) score += 20;
+            subscores["minimax-h3"] = score;
         }
         {
             // Qwen-Image: transformer_blocks.N with the [img_mlp, txt_mlp,
             // img_mod, txt_mod] markers, which split it off from Flux.
-            var l = 0;
+            var score = 0;
             if (AnyKey(k => k.Contains("transformer_blocks")
                 && QwenMarkers.Any(k.Contains)))
-                l += 50;
-            if (counts.Qwen >= 50) l += 30;
-            else if (counts.Qwen >= 30) l += 15;
-            subscores["qwen-image"] = l;
+                score += 50;
+            if (counts.Qwen >= 50) score += 30;
+            else if (counts.Qwen >= 30) score += 15;
+            subscores["qwen-image"] = score;
         }
         // Flux.1 / Klein family keyspace.
         {
-            var l = 0;
+            var score = 0;
             if (AnyKey(k => k.Contains("transformer.single_transformer_blocks")
                    || k.Contains("transformer.double_blocks")))
-                l += 50;
+                score += 50;
             if (AnyKey(k => k.Contains("transformer.transformer_blocks")
                    && !k.Contains("single_transformer_blocks")))
-                l += 40;
+                score += 40;
             // Kohya-prefixed keys (underscore-joined names).
             if (AnyKey(k => k.Contains("transformer_single_transformer_blocks")
                             || k.Contains("transformer_double_blocks")))
-                l += 45;
+                score += 45;
             // Native Comfy keys arrive as `double_blocks.N` /
             // `single_blocks.N` (no 'transformer.' prefix).
-            if (AnyKey(k => k.Contains("double_blocks"))) l += 25;
+            if (AnyKey(k => k.Contains("double_blocks"))) score += 25;
             // The "transformer_blocks" exclusion keeps diffusers single_transformer_blocks keys
             // from scoring here a second time on top of the 50/45 bonuses above.
-            if (AnyKey(k => k.Contains("single_blocks") && !k.Contains("transformer_blocks"))) l += 20;
+            if (AnyKey(k => k.Contains("single_blocks") && !k.Contains("transformer_blocks"))) score += 20;
             // Full Flux.1 block counts.
-            if (counts.FluxDouble >= 15) l += 20;
-            if (counts.FluxSingle >= 30) l += 15;
-            subscores["flux"] = l;
+            if (counts.FluxDouble >= 15) score += 20;
+            if (counts.FluxSingle >= 30) score += 15;
+            subscores["flux"] = score;
         }
         // Klein 4b vs Klein 9b — distinct double/single block counts
         // against the exact 5/20 and 8/24 layouts, with a small bump when
@@ -361,30 +361,30 @@ public static class LoraClassifier
         var fluxNativeKeys = AnyKey(k => k.Contains("double_blocks") || k.Contains("single_blocks"));
         int ScoreKlein4b()
         {
-            var l = 0;
+            var score = 0;
             // Exact target.
-            if (counts.FluxDouble == 5 && counts.FluxSingle == 20) l += 80; // 5+20 target.
+            if (counts.FluxDouble == 5 && counts.FluxSingle == 20) score += 80; // 5+20 target.
             else if (counts.FluxDouble >= 4 && counts.FluxDouble <= 6
-                     && counts.FluxSingle >= 18 && counts.FluxSingle <= 22) l += 40;
+                     && counts.FluxSingle >= 18 && counts.FluxSingle <= 22) score += 40;
             if (fluxNativeKeys)
             {
-                if (counts.FluxDouble > 0 && counts.FluxDouble <= 6) l += 10;
+                if (counts.FluxDouble > 0 && counts.FluxDouble <= 6) score += 10;
             }
-            return l;
+            return score;
         }
         int ScoreKlein9b()
         {
-            var l = 0;
-            if (counts.FluxDouble == 8 && counts.FluxSingle == 24) l += 80; // 8+24 target.
+            var score = 0;
+            if (counts.FluxDouble == 8 && counts.FluxSingle == 24) score += 80; // 8+24 target.
             else if (counts.FluxDouble >= 7 && counts.FluxDouble <= 9
-                     && counts.FluxSingle >= 22 && counts.FluxSingle <= 26) l += 40;
+                     && counts.FluxSingle >= 22 && counts.FluxSingle <= 26) score += 40;
             if (fluxNativeKeys)
             {
                 // The 7..10 band here and the 1..6 band in ScoreKlein4b do not overlap, so the
                 // native-key bump can go to at most one Klein size.
-                if (counts.FluxDouble > 6 && counts.FluxDouble <= 10) l += 10;
+                if (counts.FluxDouble > 6 && counts.FluxDouble <= 10) score += 10;
             }
-            return l;
+            return score;
         }
         subscores["klein-4b"] = ScoreKlein4b();
         subscores["klein-9b"] = ScoreKlein9b();
@@ -392,80 +392,80 @@ public static class LoraClassifier
             // Z-Image: diffusion_model.layers.N OR lora_unet_layers_N
             // attention keys, OR noise_refiner.* + context_refiner.*
             // anchor keys together.
-            var l = 0;
+            var score = 0;
             if (AnyKey(k => k.Contains("diffusion_model.layers.")
                    && (k.Contains("attention") || k.Contains("adaln"))))
-                l += 50;
+                score += 50;
             if (AnyKey(k => k.Contains("lora_unet_layers_")
                    && k.Contains("attention")))
-                l += 50;
+                score += 50;
             // Scores single_transformer_blocks keys written without a "transformer." prefix, such
             // as kohya underscore names, toward Z-Image rather than Flux.
             if (AnyKey(k => k.Contains("single_transformer_blocks")
                    && !k.Contains("transformer.")))
-                l += 30;
+                score += 30;
             if (AnyKey(k => k.Contains("noise_refiner")))
-                if (AnyKey(k => k.Contains("context_refiner"))) l += 55;
+                if (AnyKey(k => k.Contains("context_refiner"))) score += 55;
             // Block count: 25+ layers, with a further bump for exactly 30.
-            if (counts.ZImage >= 25) l += 25;
-            if (counts.ZImage == 30) l += 15;
-            subscores["zimage"] = l;
+            if (counts.ZImage >= 25) score += 25;
+            if (counts.ZImage == 30) score += 15;
+            subscores["zimage"] = score;
         }
         {
             // LTX-Video: transformer_blocks.N with attn1 + attn2, excluding
             // UNet and Qwen-Image keys.
-            var l = 0;
+            var score = 0;
             if (AnyKey(k => k.Contains("transformer_blocks")
                             && LtxMarkers.Any(k.Contains)
                             && !UnetMarkers.Any(k.Contains)
                             && !QwenMarkers.Any(k.Contains)))
-                l += 50;
-            if (counts.Ltx >= 40) l += 25;
-            else if (counts.Ltx >= 20) l += 10;
-            subscores["ltx-video"] = l;
+                score += 50;
+            if (counts.Ltx >= 40) score += 25;
+            else if (counts.Ltx >= 20) score += 10;
+            subscores["ltx-video"] = score;
         }
         {
             // Wan 2.1: blocks.N keys with self_attn / cross_attn / ffn
             // markers, plus the block count.
-            var l = 0;
+            var score = 0;
             if (AnyKey(k => (k.Contains("blocks.") || k.Contains("blocks_"))
                    && WanMarkers.Any(k.Contains)))
-                l += 50;
-            if (counts.Wan >= 35) l += 25;
-            else if (counts.Wan >= 20) l += 10;
-            subscores["wan21"] = l;
+                score += 50;
+            if (counts.Wan >= 35) score += 25;
+            else if (counts.Wan >= 20) score += 10;
+            subscores["wan21"] = score;
         }
         {
             // SDXL: both text encoders, input_blocks 7/8, the
             // down_blocks.2 / up_blocks.0 attention slots and a large
             // key count.
-            var l = 0;
+            var score = 0;
             if (AnyKey(k => k.Contains("lora_te1_") || k.Contains("text_encoder_1")))
                 if (AnyKey(k => k.Contains("lora_te2_") || k.Contains("text_encoder_2")))
-                    l += 50; // both SDXL text encoders.
+                    score += 50; // both SDXL text encoders.
             if (AnyKey(k => k.Contains("input_blocks_7") || k.Contains("input_blocks_8")
                    || k.Contains("input_blocks.7") || k.Contains("input_blocks.8")))
-                l += 30; // SDXL-specific input blocks.
-            if (AnyMatch(SdxlDownAttn)) l += 30;
-            if (AnyMatch(SdxlUpAttn)) l += 20;
+                score += 30; // SDXL-specific input blocks.
+            if (AnyMatch(SdxlDownAttn)) score += 30;
+            if (AnyMatch(SdxlUpAttn)) score += 20;
             // totalKeys counts every tensor, not blocks, so text-encoder keys and alpha entries
             // push a file toward the SDXL bonus as well.
-            if (totalKeys > 1500) l += 25;
-            else if (totalKeys > 1000) l += 10;
-            subscores["sdxl"] = l;
+            if (totalKeys > 1500) score += 25;
+            else if (totalKeys > 1000) score += 10;
+            subscores["sdxl"] = score;
         }
         {
             // SD1.5: kohya 'lora_unet_*' keys, the single-encoder
             // 'lora_te_*' keys, input_blocks with a small key count, and
             // the 600..900 key-count window.
-            var l = 0;
+            var score = 0;
             if (AnyKey(k => k.Contains("lora_unet_") && !k.Contains("lora_unet_layers_")))
-                l += 30;
+                score += 30;
             if (AnyKey(k => k.Contains("lora_te_") && !k.Contains("lora_te1_") && !k.Contains("lora_te2_")))
-                l += 20;
-            if (AnyKey(k => k.Contains("input_blocks")) && totalKeys < 1000) l += 20;
-            if (totalKeys is >= 600 and <= 900) l += 15;
-            subscores["sd15"] = l;
+                score += 20;
+            if (AnyKey(k => k.Contains("input_blocks")) && totalKeys < 1000) score += 20;
+            if (totalKeys is >= 600 and <= 900) score += 15;
+            subscores["sd15"] = score;
         }
 
         // Downgrade the broad SD1.5, Wan and Flux scores when a more specific

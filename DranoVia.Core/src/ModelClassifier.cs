@@ -597,11 +597,11 @@ public static class ModelClassifier
         // Wan 2.1/2.2 VACE modules without the base model.
         if (keys.Contains("vace_patch_embedding.weight") && keys.Any(k => k.StartsWith("vace_blocks.", StringComparison.Ordinal)) && !keys.Contains("head.modulation"))
         {
-            string mt = header.Metadata.GetValueOrDefault("model_type", "");
+            string modelType = header.Metadata.GetValueOrDefault("model_type", "");
             // The version is read from metadata because the VACE module alone does not reveal it.
             // A missing model_type yields wan21.
-            string vVariant = mt.Contains("2_2") || mt.Contains("2.2") ? "wan22" : "wan21";
-            return new ModelInfo { Family = vVariant + "-vace", Kind = ModelKind.ModelPatch, Confidence = Confidence.High, Method = "keys" };
+            string version = modelType.Contains("2_2") || modelType.Contains("2.2") ? "wan22" : "wan21";
+            return new ModelInfo { Family = version + "-vace", Kind = ModelKind.ModelPatch, Confidence = Confidence.High, Method = "keys" };
         }
 
         // FlashVSR.
@@ -683,11 +683,11 @@ public static class ModelClassifier
                 // A helper family keeps its helper kind even inside a bundle. Otherwise a prefixed
                 // spine bundled with a VAE or text encoders is a Checkpoint, and a bare spine is a
                 // DiffusionModel.
-                ModelKind uKind = HelperKinds.TryGetValue(hit.family, out ModelKind helperKind) ? helperKind
+                ModelKind kind = HelperKinds.TryGetValue(hit.family, out ModelKind helperKind) ? helperKind
                     : prefix.Length > 0 && (vaeBundled || textEncoders) ? ModelKind.Checkpoint : ModelKind.DiffusionModel;
                 string family = RefineWithMetadata(hit.family, header.Metadata);
                 // Method records whether metadata changed the family.
-                return new ModelInfo { Family = family, Kind = uKind, Confidence = hit.confidence, Method = family == hit.family ? "keys" : "metadata" };
+                return new ModelInfo { Family = family, Kind = kind, Confidence = hit.confidence, Method = family == hit.family ? "keys" : "metadata" };
             }
         }
 

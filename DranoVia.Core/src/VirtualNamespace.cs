@@ -27,12 +27,12 @@ public sealed class VirtualNamespace
         VirtualNode root = VirtualNode.Directory("");
         VirtualNamespace ns = new(root);
 
-        foreach ((string destination, string hash) in new ModelPlacements(config).Build(catalog))
+        foreach ((string destination, string source) in new ModelPlacements(config).Build(catalog))
         {
-            if (catalog.Entries.TryGetValue(hash, out CatalogEntry? entry))
+            if (catalog.Entries.TryGetValue(source, out CatalogEntry? entry))
             {
-                ns.AddFile(destination, hash, entry.Size, new DateTime(entry.MTimeTicks, DateTimeKind.Utc), entry.Info.Kind, entry.Info.Family);
-                ns.AddSidecars(destination, hash);
+                ns.AddFile(destination, source, entry.Size, new DateTime(entry.MTimeTicks, DateTimeKind.Utc), entry.Info.Kind, entry.Info.Family);
+                ns.AddSidecars(destination, source);
             }
         }
 
@@ -119,11 +119,11 @@ public sealed class VirtualNamespace
 
         foreach (string suffix in SidecarSuffixes)
         {
-            string inbox = Path.Combine(dir, stem + suffix);
-            if (File.Exists(inbox))
+            string sidecar = Path.Combine(dir, stem + suffix);
+            if (File.Exists(sidecar))
             {
-                FileInfo info = new(inbox);
-                AddFile(Path.Combine(relDir, relStem + suffix), inbox, info.Length, info.LastWriteTimeUtc);
+                FileInfo info = new(sidecar);
+                AddFile(Path.Combine(relDir, relStem + suffix), sidecar, info.Length, info.LastWriteTimeUtc);
             }
         }
     }

@@ -347,12 +347,12 @@ static class Commands
         {
             // WireYaml's return value is used as the yaml path: its directory is treated as the
             // install folder for the duplicate-listing check below.
-            var backup = ComfyWirer.WireYaml(yaml, config.DriveLetter);
-            Console.WriteLine("Wired " + backup);
+            var wired = ComfyWirer.WireYaml(yaml, config.DriveLetter);
+            Console.WriteLine("Wired " + wired);
             // A source root inside this install means its pickers list those
             // models twice — once through the native path, once via the drive.
             // Only warn: extra_model_paths entries are additive.
-            var installDir = Path.GetDirectoryName(backup)!;
+            var installDir = Path.GetDirectoryName(wired)!;
             // This is a plain case-insensitive prefix match, so a source root in a sibling folder
             // whose name starts with the install folder's name also sets off the note.
             if (config.SourceRoots.Any(r => r.StartsWith(installDir, StringComparison.OrdinalIgnoreCase)))
