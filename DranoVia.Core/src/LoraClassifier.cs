@@ -94,7 +94,7 @@ public static class LoraClassifier
     private static readonly Regex BlocksAny = new(
         @"blocks[._]\d+", RegexOptions.Compiled);
 
-    public static string DetectFromMetadata(IReadOnlyDictionary<string, string> md)
+    public static string? DetectFromMetadata(IReadOnlyDictionary<string, string> md)
     {
         foreach (var field in MetadataFields)
         {
@@ -109,15 +109,14 @@ public static class LoraClassifier
             if (arch != null) return arch;
         }
         // Returns null when no listed field is present or none of their values maps to a known
-        // family; the null-forgiving operator only hides that from the declared non-null return
-        // type.
-        return null!;
+        // family.
+        return null;
     }
 
     // Order matters: specific families are tested before broad ones, and
     // the bare "flux" match comes last so any other architecture string
     // that happens to contain it routes to the more specific family.
-    internal static string MapArchString(string v)
+    internal static string? MapArchString(string v)
     {
         // Krea 2 first: its architecture string would otherwise lose to
         // a broader family. Bare 'k2' is accepted as shorthand.
@@ -166,7 +165,7 @@ public static class LoraClassifier
         if (v.Contains("flux")) return "flux";
         // Null means "no match"; DetectFromMetadata treats it as a signal to try the next metadata
         // field.
-        return null!;
+        return null;
     }
 
     // Returns the number of unique block indices per arch family, used by

@@ -1,5 +1,3 @@
-using DranoVia.Core;
-
 namespace DranoVia.Core;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json.Serialization;
-
 namespace DranoVia.Core;
 
 /// <summary>A release newer than the running version, with where to get it.</summary>

@@ -190,8 +190,7 @@ public sealed class VirtualFileSystem : FileSystemBase
             var real = _namespace.ResolveWritable(fileName);
             if (real != null && File.Exists(real))
             {
-                var h = new Handle { RealPath = real, Writable = true };
-                fileDesc = h;
+                fileDesc = new Handle { RealPath = real, Writable = true };
                 fileInfo = RealFileInfo(real);
                 return STATUS_SUCCESS;
             }
@@ -328,7 +327,7 @@ public sealed class VirtualFileSystem : FileSystemBase
             }
 
             // Append requests ignore offset and write at the current length.
-            h.Stream.Position = writeToEndOfFile ? (long)h.Stream.Length : (long)offset;
+            h.Stream.Position = writeToEndOfFile ? h.Stream.Length : (long)offset;
             h.Stream.Write(data, 0, data.Length);
             // Flushed on every write so the inbox file on disk is current even if the drive is torn
             // down.
