@@ -37,7 +37,7 @@ public static class MetadataEditor
         ulong hlen = BinaryPrimitives.ReadUInt64LittleEndian(lenBytes);
         // Rejects a zero length, a header over 100 MiB and one longer than the bytes after the
         // 8-byte prefix, before allocating the buffer from an untrusted length.
-        if (hlen == 0 || hlen > 100UL * 1024 * 1024 || (long)hlen > src.Length - 8)
+        if (hlen == 0 || hlen > SafetensorsHeader.MaxHeaderBytes || (long)hlen > src.Length - 8)
             throw new InvalidDataException("Not a valid safetensors file.");
 
         var headerBytes = new byte[hlen];
