@@ -110,8 +110,8 @@ public sealed class DedupeEngine
     }
 
     /// <summary>Trash every redundant copy — all but one per group — leaving each group
-    /// holding a single copy. Every move is recorded in the manifest, so each one can be put
-    /// back with Undo; nothing is deleted for good.</summary>
+    /// holding a single copy. Every move is listed in the result, and the copies wait in the
+    /// trash folder; nothing is deleted for good.</summary>
     public DedupeApplyResult Apply(Catalog catalog, DedupeReport report) =>
         ApplySelected(catalog, report.Groups.Select(g =>
         {

@@ -24,7 +24,7 @@ public static class Mediums
         [Image, Video, Audio, ThreeD, Language, Utility];
 
     /// <summary>Families that produce video. Checked before the kind mapping because video-model
-    /// kinds (Dit, Unet) are shared with image and llm families.</summary>
+    /// kinds (DiffusionModel, Checkpoint) are shared with image and llm families.</summary>
     private static readonly string[] VideoFamilies =
         ["wan21", "wan22", "ltx-video", "ltx-2", "hunyuan-video", "minimax-h3",
          "cogvideox", "mochi", "svd", "seedvr2", "kandinsky5", "cosmos", "sulphur",
@@ -63,7 +63,7 @@ public static class Mediums
             Llm => Language,
             AudioEncoder or AudioModel => Audio,
             Detector => Utility,
-            // Unet/Dit (image families), CombinedSafetensors, Vae: generate pixels.
+            // DiffusionModel/Checkpoint (image families), Vae and the rest: generate pixels.
             _ => Image,
         };
     }

@@ -24,8 +24,8 @@ public sealed record DedupeReport(IReadOnlyList<DuplicateGroup> Groups, int File
     public int DuplicateFileCount => Groups.Sum(g => g.Paths.Count - 1);
 }
 
-/// <summary>Outcome of <see cref="DedupeScanner.Apply"/>.</summary>
+/// <summary>Outcome of <see cref="DedupeEngine.Apply"/>.</summary>
 public sealed record DedupeApplyResult(
-    IReadOnlyList<(string From, string CasPath)> Moved,
+    IReadOnlyList<(string From, string TrashPath)> Moved,
     long ReclaimedBytes,
     IReadOnlyList<string> Errors);
