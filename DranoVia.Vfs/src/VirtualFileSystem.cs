@@ -7,8 +7,8 @@ namespace DranoVia.Vfs;
 /// <summary>
 /// The WinFsp-projected virtual drive: a synthetic tree of the catalog's kind and family
 /// folders that resolves every read to the real model files on disk.
-/// Reads go straight to the backing file; the one writable place (Save)
-/// lands in the inbox. NTSTATUS codes: 0 = success.
+/// Reads go straight to the backing file; writes, allowed only under Save,
+/// land in the inbox. NTSTATUS codes: 0 = success.
 /// </summary>
 public sealed class VirtualFileSystem : FileSystemBase
 {
